@@ -173,7 +173,7 @@ public sealed class MainWindow : Window
         // Checking one radio button unchecks the other, which also fires. Only the button becoming
         // checked calls SetStartMode, so a switch writes once.
         fromNow.IsCheckedChanged += (_, _) => { if (!filling && fromNow.IsChecked == true) engine.SetStartMode(StartMode.FromNow); };
-        postAll.IsCheckedChanged += (_, _) => { if (!filling && postAll.IsChecked == true) engine.SetStartMode(StartMode.PostAll); };
+        postAll.IsCheckedChanged += (_, _) => { if (!filling && postAll.IsChecked == true) engine.SetStartMode(StartMode.PostWhatIsThere); };
         // Where login items are not supported, the box stays disabled and unchecked.
         atLogin.IsEnabled = LoginItem.IsSupported;
         atLogin.IsCheckedChanged += (_, _) => { if (!filling) SetStartAtLogin(atLogin.IsChecked == true); };

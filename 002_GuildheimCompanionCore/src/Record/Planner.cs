@@ -44,7 +44,7 @@ public static class Planner
             record.Started = true;
             // Starting from here takes every post already in the outbox as posted, so the first
             // run sends nothing.
-            if (mode == StartMode.FromHere)
+            if (mode == StartMode.FromNow)
             {
                 foreach (var post in section.Posts)
                 {

@@ -8,5 +8,5 @@ namespace GuildheimCompanion.Core.Record;
 public static partial class WebhookForUrl
 {
     [GeneratedRegex(@"^/api/(?:v\d+/)?webhooks/(?<id>\d{15,21})/(?<token>[A-Za-z0-9_\-]{20,200})/?$")]
-    private static partial Regex Shape();
+    internal static partial Regex Shape();
 }

@@ -389,7 +389,7 @@ public sealed class Engine
   private static string StartModeText(StartMode mode) =>
     mode switch
     {
-      StartMode.FromNowOn => "from now: what Guildheim holds counts as sent",
+      StartMode.FromNow => "from now: what Guildheim holds counts as sent",
       _ => "posting what Guildheim holds",
     };
 

@@ -98,7 +98,7 @@ public static class Sender
             {
                 case WebhookOutcome.Ok:
                     Recorder.Apply(record, action, action is PostPart
-                        ? ActionResult.Posted(result.MessageId!)
+                        ? ActionResult.Posted(result.Id!)
                         : ActionResult.Done);
                     recorded?.Invoke();
                     switch (action)
@@ -150,7 +150,7 @@ public static class Sender
 
                 default:
                     lines.Add("stopped: " + (result.Detail ?? "no answer from Discord"));
-                    return Report(PassOutcome.Failed, problem: result.Detail);
+                    return Report(PassOutcome.Unavailable, problem: result.Detail);
             }
         }
 
