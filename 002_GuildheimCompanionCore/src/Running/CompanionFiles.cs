@@ -8,7 +8,7 @@ public sealed class CompanionFiles(string folder)
 {
     /// <summary>This user's, under their own folder for application settings.</summary>
     public static CompanionFiles ForThisUser() =>
-        new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GuildheimCompanion"));
+        new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GuildheimCompanion"));
 
     public string Folder { get; } = folder;
 
