@@ -577,7 +577,7 @@ public sealed class MainWindow : Window
     /// e.g. "on 3 Mar, 09:10"; both are in local time.
     /// </summary>
     private static string When(DateTimeOffset at) =>
-        at.Date == DateTimeOffset.Now.Date ? $"at {at.ToLocalTime():HH:mm:ss}" : $"on {at.ToLocalTime():d MMM, HH:mm}";
+        at.ToLocalTime().Date == DateTimeOffset.Now.Date ? $"at {at.ToLocalTime():HH:mm:ss}" : $"on {at.ToLocalTime():d MMM, HH:mm}";
 
     /// <summary>
     /// For example, 1 gives "1 post", and 0 or 2 give "0 posts" and "2 posts".
