@@ -13,7 +13,7 @@ public sealed class AlreadyRunningWindow : Window
   public AlreadyRunningWindow()
   {
     this.Title = "Guildheim Companion";
-    this.Icon = GuildheimCompanion.App.App.AppIcon;
+    this.Icon = App.AppIcon;
     this.SizeToContent = SizeToContent.WidthAndHeight;
     this.CanResize = false;
     this.WindowStartupLocation = WindowStartupLocation.CenterScreen;

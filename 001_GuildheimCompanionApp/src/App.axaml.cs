@@ -23,7 +23,7 @@ public class App : Application
 {
   /// <summary>The app icon, used for windows. Loaded from the packed asset on first use.</summary>
   public static WindowIcon AppIcon => field ??= new WindowIcon(
-    AssetLoader.Open(new System.Uri("avares://GuildheimCompanion/Assets/icon.png")));
+    AssetLoader.Open(new Uri("avares://GuildheimCompanion/Assets/icon.png")));
 
   /// <summary>Identifies the app when it talks to Discord.</summary>
   public static string UserAgent => "GuildheimCompanion/" + typeof(App).Assembly.GetName().Version?.ToString(3);
@@ -32,9 +32,9 @@ public class App : Application
   /// Every webhook client the engine creates shares this one client, and each request gives up
   /// after 30 seconds.
   /// </summary>
-  private readonly HttpClient http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(30) };
-  private GuildheimCompanion.Core.Running.Engine? engine;
-  private GuildheimCompanion.Core.Running.Runner? runner;
+  private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+  private Engine? engine;
+  private Runner? runner;
   private MainWindow? window;
   /// <summary>
   /// Set only by StopRunning. While it is false, the window's Closing handler cancels the close and
@@ -64,11 +64,11 @@ public class App : Application
       var log = new CompanionLog(files.Log);
       log.Write("Guildheim Companion " + typeof(App).Assembly.GetName().Version?.ToString(3) + " started");
 
-      this.engine = new GuildheimCompanion.Core.Running.Engine(
+      this.engine = new Engine(
         files,
         address => new WebhookClient(address, this.http, userAgent: UserAgent),
         log);
-      this.runner = new GuildheimCompanion.Core.Running.Runner(this.engine);
+      this.runner = new Runner(this.engine);
 
       // Quit really quitting needs the app to say so, otherwise the window's close handler would keep it in the tray.
       desktop.ShutdownRequested += (_, _) => this.StopRunning();
@@ -107,7 +107,7 @@ public class App : Application
 
     var icon = new TrayIcon
     {
-      Icon = new WindowIcon(AssetLoader.Open(new System.Uri("avares://GuildheimCompanion/Assets/tray.png"))),
+      Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GuildheimCompanion/Assets/tray.png"))),
       ToolTipText = "Guildheim Companion",
       Menu = new NativeMenu { open, readNow, new NativeMenuItemSeparator(), quit },
       IsVisible = true

@@ -15,7 +15,7 @@ public sealed class AskWindow : Window
   private AskWindow(string title, string question, string detail)
   {
     this.Title = title;
-    this.Icon = GuildheimCompanion.App.App.AppIcon;
+    this.Icon = App.AppIcon;
     this.SizeToContent = SizeToContent.WidthAndHeight;
     this.CanResize = false;
     this.ShowInTaskbar = false;
