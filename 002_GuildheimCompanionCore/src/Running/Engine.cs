@@ -79,7 +79,6 @@ public sealed class Engine
   /// <summary>The game's folder, the game and the account whose file is read.</summary>
   public void ChooseGame(string gameFolder, string game, string account)
   {
-    string? fileName;
     using (gate.EnterScope())
     {
       Settings.GameFolder = gameFolder;
@@ -92,7 +91,7 @@ public sealed class Engine
     }
     // SavedFile is worked out from the settings just saved, so the logged name matches what the
     // next pass reads.
-    fileName = Settings.SavedFile;
+    string? fileName = Settings.SavedFile;
     if (fileName is not null) Log.Write($"Guildheim's file: {fileName}");
     Changed?.Invoke();
   }
@@ -258,9 +257,6 @@ public sealed class Engine
       posts += section.Posts.Count;
       GuildStatus status;
       GuildSettings settings;
-      WebhookAddress? address;
-      string? refused;
-      GuildRecord record;
       using (gate.EnterScope())
       {
         settings = GuildSettingsFor(section.Key, section.Name);
@@ -279,7 +275,7 @@ public sealed class Engine
         SetProblem(status, "no webhook yet: paste one on Set up");
         continue;
       }
-      refused = settings.Refused;
+      string? refused = settings.Refused;
       // A refusal stays until a new address is pasted or the webhook is removed. Until then
       // nothing is sent, however many passes run.
       if (refused is not null)
@@ -287,13 +283,13 @@ public sealed class Engine
         SetProblem(status, refused);
         continue;
       }
-      if (!WebhookAddress.TryParse(settings.Webhook, out address, out string? why))
+      if (!WebhookAddress.TryParse(settings.Webhook, out WebhookAddress? address, out string? why))
       {
         SetProblem(status, $"the saved webhook address is not usable ({why}): paste it again on Set up");
         continue;
       }
 
-      record = Record.Guild(section.Key);
+      GuildRecord record = Record.Guild(section.Key);
       // A record belongs to one webhook id. Pasting a different webhook discards what was sent to
       // the old one, and the guild is planned from scratch under the current start mode.
       if (record.WebhookId != address.Id)
