@@ -1,8 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using GuildheimCompanion.Core.Discord;
-using GuildheimCompanion.Core.Lua;
-
 namespace GuildheimCompanion.Core.Record;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using GuildheimCompanion.Core.Discord;
-using GuildheimCompanion.Core.Record;
-
 namespace GuildheimCompanion.Core.Sending;
 
 /// <summary>
