@@ -61,7 +61,7 @@ public sealed class WebhookAddress
             why = "that is not a link to Discord";
             return false;
         }
-        var shape = WebhookForUrl.Shape().Match(uri.AbsolutePath);
+        var shape = WebhookPath.Shape().Match(uri.AbsolutePath);
         if (!shape.Success)
         {
             why = "that is a link to Discord, but not to a webhook: use Copy Webhook URL";
